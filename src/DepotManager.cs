@@ -7,7 +7,7 @@ using System.Text.Json;
 namespace IxmeVo {
     public static class DepotManager {
         // Dossier de configuration personnel et écrivable de l'application
-        private static readonly string AppDataFolder = Path.Combine(
+        public static readonly string AppDataFolder = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
             "IxmeVo"
         );
@@ -62,7 +62,9 @@ namespace IxmeVo {
                 File.Copy(sourceLogoPath, finalLogoPath, true);
             }
 
-            // SQLite creates the database file when it opens a path that does not yet exist.
+            // SQLite creates the database file when it opens a path that does not yet exist. Every
+            // table the screens read or write is created here with all its columns, since each
+            // screen creates only some of them.
             using var connection = new Microsoft.Data.Sqlite.SqliteConnection($"Data Source={dbPath}");
             connection.Open();
 
@@ -70,6 +72,137 @@ namespace IxmeVo {
                     CREATE TABLE IF NOT EXISTS Informations (
                         Cle TEXT PRIMARY KEY,
                         Valeur TEXT
+                    );
+                    CREATE TABLE IF NOT EXISTS Parametres (
+                        Id INTEGER PRIMARY KEY AUTOINCREMENT,
+                        NomDepot TEXT,
+                        Adresse TEXT,
+                        Contact TEXT,
+                        MessageTicket1 TEXT,
+                        MessageTicket2 TEXT
+                    );
+                    CREATE TABLE IF NOT EXISTS Tiers (
+                        Id INTEGER PRIMARY KEY AUTOINCREMENT,
+                        Nom TEXT,
+                        TypeTier TEXT,
+                        Telephone TEXT,
+                        Adresse TEXT
+                    );
+                    CREATE TABLE IF NOT EXISTS Produits (
+                        Id INTEGER PRIMARY KEY AUTOINCREMENT,
+                        Nom TEXT,
+                        PrixAchat REAL DEFAULT 0,
+                        Prix REAL,
+                        Quantite REAL,
+                        TypeEmballage TEXT DEFAULT '',
+                        ImagePath TEXT DEFAULT '',
+                        QuantiteEmballage INTEGER DEFAULT 0,
+                        StockAlerte REAL DEFAULT 0
+                    );
+                    CREATE TABLE IF NOT EXISTS Casiers (
+                        Id INTEGER PRIMARY KEY AUTOINCREMENT,
+                        Marque TEXT NOT NULL,
+                        Quantite REAL DEFAULT 0
+                    );
+                    CREATE TABLE IF NOT EXISTS DettesCasiers (
+                        Id INTEGER PRIMARY KEY AUTOINCREMENT,
+                        TierId INTEGER,
+                        TierNom TEXT,
+                        TypeTier TEXT,
+                        CasierId INTEGER,
+                        Marque TEXT,
+                        QuantiteDue REAL DEFAULT 0
+                    );
+                    CREATE TABLE IF NOT EXISTS HistoriqueCasiers (
+                        Id INTEGER PRIMARY KEY AUTOINCREMENT,
+                        DateMvt TEXT,
+                        ClientNom TEXT,
+                        Marque TEXT,
+                        Quantite REAL,
+                        TypeMvt TEXT
+                    );
+                    CREATE TABLE IF NOT EXISTS Factures (
+                        Id INTEGER PRIMARY KEY AUTOINCREMENT,
+                        Reference TEXT,
+                        DateFacture TEXT,
+                        ClientId INTEGER,
+                        ClientNom TEXT,
+                        Total REAL,
+                        PousseurId INTEGER,
+                        PousseurNom TEXT,
+                        ModePaiement TEXT DEFAULT 'Espèces (Caisse)',
+                        MontantVerse REAL DEFAULT 0,
+                        ResteAPayer REAL DEFAULT 0,
+                        IsCloture INTEGER DEFAULT 0,
+                        ClotureId INTEGER DEFAULT 0,
+                        EstValide INTEGER DEFAULT 0
+                    );
+                    CREATE TABLE IF NOT EXISTS FactureDetails (
+                        Id INTEGER PRIMARY KEY AUTOINCREMENT,
+                        FactureId INTEGER,
+                        ProduitId INTEGER,
+                        NomProduit TEXT,
+                        PrixUnitaire REAL,
+                        Quantite REAL,
+                        TotalLigne REAL
+                    );
+                    CREATE TABLE IF NOT EXISTS Reglements (
+                        Id INTEGER PRIMARY KEY AUTOINCREMENT,
+                        TierId INTEGER,
+                        TypeTier TEXT,
+                        Montant REAL,
+                        DateReglement TEXT,
+                        ClotureId INTEGER DEFAULT 0,
+                        FactureRef TEXT
+                    );
+                    CREATE TABLE IF NOT EXISTS Clotures (
+                        Id INTEGER PRIMARY KEY AUTOINCREMENT,
+                        DateCloture TEXT,
+                        TotalCaisse REAL,
+                        TotalWave REAL,
+                        TotalCredit REAL,
+                        ChiffreAffaires REAL,
+                        TotalAchats REAL,
+                        Benefice REAL
+                    );
+                    CREATE TABLE IF NOT EXISTS MouvementsCaisse (
+                        Id INTEGER PRIMARY KEY AUTOINCREMENT,
+                        DateMouvement TEXT,
+                        TypeMouvement TEXT,
+                        Motif TEXT,
+                        Montant REAL,
+                        ModePaiement TEXT,
+                        ClotureId INTEGER DEFAULT 0
+                    );
+                    CREATE TABLE IF NOT EXISTS FournisseurFinances (
+                        Id INTEGER PRIMARY KEY AUTOINCREMENT,
+                        DateLivraison TEXT,
+                        FournisseurNom TEXT,
+                        MontantTotal REAL DEFAULT 0,
+                        TotalVerse REAL DEFAULT 0,
+                        ClotureId INTEGER DEFAULT 0
+                    );
+                    CREATE TABLE IF NOT EXISTS FournisseurFinanceDetails (
+                        Id INTEGER PRIMARY KEY AUTOINCREMENT,
+                        FinanceId INTEGER,
+                        NomProduit TEXT,
+                        PrixUnitaire REAL,
+                        Quantite REAL,
+                        TotalLigne REAL
+                    );
+                    CREATE TABLE IF NOT EXISTS FournisseurVersements (
+                        Id INTEGER PRIMARY KEY AUTOINCREMENT,
+                        FinanceId INTEGER,
+                        DateVersement TEXT,
+                        Montant REAL,
+                        Recepteur TEXT
+                    );
+                    CREATE TABLE IF NOT EXISTS FournisseurCasiers (
+                        Id INTEGER PRIMARY KEY AUTOINCREMENT,
+                        FournisseurNom TEXT,
+                        TypeCasier TEXT,
+                        CasiersRecus REAL DEFAULT 0,
+                        CasiersRendus REAL DEFAULT 0
                     );
                 ";
 

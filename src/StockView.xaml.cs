@@ -193,8 +193,8 @@ namespace IxmeVo
                 conn.Open();
                 using (var cmd = conn.CreateCommand())
                 {
-                    // QuantiteEmballage and StockAlerte are not created by InitializeDatabase. The
-                    // query fails with an exception if the database lacks those columns.
+                    // QuantiteEmballage and StockAlerte are not created by InitializeDatabase but by
+                    // DepotManager.CreateDatabase; an older database lacking them makes this throw.
                     cmd.CommandText = "SELECT Id, Nom, PrixAchat, Prix, Quantite, TypeEmballage, QuantiteEmballage, ImagePath, StockAlerte FROM Produits WHERE Id = @id";
                     cmd.Parameters.AddWithValue("@id", item.Id);
                     using var reader = cmd.ExecuteReader();

@@ -11,9 +11,10 @@ public static class LicenceConfig
 {
     /// <summary>
     /// Base address; request paths such as "/api/licence/verifier" are appended directly, so no
-    /// trailing slash.
+    /// trailing slash. The environment variable IXMEVO_SERVEUR_LICENCES, read at each call, points
+    /// it at another server, such as the stand-in in stubs/ServeurLicences.
     /// </summary>
-    public const string ServeurUrl = "https://licences.editeur-depot.example";
+    public static string ServeurUrl => Environment.GetEnvironmentVariable("IXMEVO_SERVEUR_LICENCES") ?? "https://licences.editeur-depot.example";
 
     /// <summary>Clé publique du serveur de licences — doit correspondre à celle du fichier appsettings du serveur.</summary>
     public const string ClePublique = "MFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAE2I4Hl3Bs5p623+6UP/4RlDkD/9oEA7kIh2lga5RoIi7N98z+rYJj6eGaCLXAeSphZJ0AzFWDkwY34J0ioppolg==";

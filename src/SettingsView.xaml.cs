@@ -93,6 +93,19 @@ namespace IxmeVo
                         SaveSetting(connection, transaction, "PiedPage1", TxtPied1.Text);
                         SaveSetting(connection, transaction, "PiedPage2", TxtPied2.Text);
 
+                        // The printed ticket reads its header and footers from Parametres.
+                        using (var command = connection.CreateCommand())
+                        {
+                            command.Transaction = transaction;
+                            command.CommandText = "UPDATE Parametres SET NomDepot = @nom, Adresse = @adresse, Contact = @contact, MessageTicket1 = @msg1, MessageTicket2 = @msg2";
+                            command.Parameters.AddWithValue("@nom", TxtNomDepot.Text);
+                            command.Parameters.AddWithValue("@adresse", TxtAdresse.Text);
+                            command.Parameters.AddWithValue("@contact", TxtContact.Text);
+                            command.Parameters.AddWithValue("@msg1", TxtPied1.Text);
+                            command.Parameters.AddWithValue("@msg2", TxtPied2.Text);
+                            command.ExecuteNonQuery();
+                        }
+
                         transaction.Commit();
                         
                         // This runs only after Commit, so the launcher name changes only once the
@@ -131,6 +144,16 @@ namespace IxmeVo
         /// </summary>
         private void UpdateMasterDatabaseName(string newName)
         {
+            // The launcher lists the names held in depots.json.
+            try
+            {
+                var depots = DepotManager.LoadDepots();
+                foreach (var depot in depots)
+                    if (depot.Chemin == _dbPath) depot.Nom = newName;
+                DepotManager.SaveDepots(depots);
+            }
+            catch { /* comme plus bas : la sauvegarde locale est déjà faite */ }
+
             // These are relative paths, resolved against the current working directory. Every file
             // found gets both updates.
             string[] masterDbFiles = { "DigitDepot_Master.db", "Master.db", "Workspaces.db", "Depots.db" };

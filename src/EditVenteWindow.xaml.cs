@@ -149,7 +149,7 @@ namespace IxmeVo
                 double quantiteAAjouter;
                 // The quantity must parse and be strictly positive; otherwise the popup stays open
                 // and a warning is shown.
-                if (double.TryParse(TxtQteAjout.Text.Replace(".", ","), out quantiteAAjouter) && quantiteAAjouter > 0)
+                if (double.TryParse(TxtQteAjout.Text.Replace(".", ","), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.GetCultureInfo("fr-FR"), out quantiteAAjouter) && quantiteAAjouter > 0)
                 {
                     var nouvelleLigne = new LigneModificationVente
                     {
@@ -330,10 +330,10 @@ namespace IxmeVo
             get
             {
                 double res;
-                // The text is parsed with "." turned into ",", then read with the current culture.
-                // Text that does not parse counts as 0, so on save it is treated like a removed
-                // line.
-                return double.TryParse(_quantiteAjustee.Replace(".", ","), out res) ? res : 0;
+                // The text is parsed with "." turned into ",", then read as fr-FR whatever the
+                // machine's culture. Text that does not parse counts as 0, so on save it is
+                // treated like a removed line.
+                return double.TryParse(_quantiteAjustee.Replace(".", ","), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.GetCultureInfo("fr-FR"), out res) ? res : 0;
             }
         }
 

@@ -250,9 +250,9 @@ namespace IxmeVo
 
         private void BtnCloture_Click(object sender, RoutedEventArgs e)
         {
-            // Vérification stricte de validation des ventes (les achats n'ont pas besoin de validation manuelle de l'utilisateur)
+            // Vérification stricte de validation des ventes, y compris celles rouvertes avec "Modifier" (les achats n'ont pas besoin de validation manuelle de l'utilisateur)
             bool all = true;
-            foreach (var fin in FinancesList) { if (!fin.EstValide) { all = false; break; } }
+            foreach (var fin in FinancesList) { if (!fin.EstValide || fin.IsEditing) { all = false; break; } }
 
             if (!all)
             {

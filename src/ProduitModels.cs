@@ -42,10 +42,10 @@ namespace IxmeVo
                 {
                     _quantiteTexte = value;
                     OnPropertyChanged(nameof(QuantiteTexte));
-                    // Dots become commas before parsing with the current culture, so "1.5" and
-                    // "1,5" both give 1.5 where the comma is the decimal sign. Text that fails to
-                    // parse leaves the last valid quantity and total unchanged.
-                    if (double.TryParse(value.Replace(".", ","), out double val))
+                    // Dots become commas before parsing as fr-FR, so "1.5" and "1,5" both give
+                    // 1.5 whatever the machine's culture. Text that fails to parse leaves the last
+                    // valid quantity and total unchanged.
+                    if (double.TryParse(value.Replace(".", ","), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.GetCultureInfo("fr-FR"), out double val))
                     {
                         // Writes the field, not the property, so Quantite fires no change event
                         // and the text is not reformatted while the user types.

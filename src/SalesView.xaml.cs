@@ -609,6 +609,9 @@ namespace IxmeVo
                     }
                 }
             }
+            // A search in progress is applied again, so the grid shows the reloaded rows and not
+            // the old snapshot with its stale remainders.
+            TxtSearchCredit_TextChanged(TxtSearchCredit, null!);
         }
 
         private void TxtSearchCredit_TextChanged(object sender, TextChangedEventArgs e)

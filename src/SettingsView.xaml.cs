@@ -169,14 +169,14 @@ namespace IxmeVo
                             connection.Open();
                             using (var cmd = connection.CreateCommand())
                             {
-                                // On met à jour les deux tables possibles pour être safe
-                                cmd.CommandText = @"
-                                    UPDATE Workspaces SET Name = @name WHERE DbPath = @path;
-                                    UPDATE Depots SET Nom = @name WHERE Chemin = @path;
-                                ";
+                                // On met à jour les deux tables possibles pour être safe, chacune à part :
+                                // une table absente n'empêche pas la mise à jour de l'autre
                                 cmd.Parameters.AddWithValue("@name", newName);
                                 cmd.Parameters.AddWithValue("@path", _dbPath);
-                                cmd.ExecuteNonQuery();
+                                foreach (var sql in new[] { "UPDATE Workspaces SET Name = @name WHERE DbPath = @path;", "UPDATE Depots SET Nom = @name WHERE Chemin = @path;" })
+                                {
+                                    try { cmd.CommandText = sql; cmd.ExecuteNonQuery(); } catch { }
+                                }
                             }
                         }
                     }

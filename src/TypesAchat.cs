@@ -108,8 +108,7 @@ namespace IxmeVo
                     conn.Open();
                     var cmd = conn.CreateCommand();
                     cmd.CommandText = "SELECT Cle, Valeur FROM Informations";
-                    // The phone number is never read from the table, so the printed number is
-                    // always this default.
+                    // The phone number is the depot's Contact; this default stays when it is absent.
                     string nom = "MON DÉPÔT", addr = "", tel = "2250000000000", p1 = "Merci de votre visite !", p2 = "Les marchandises vendues ne sont ni reprises ni échangées.";
                     using (var r = cmd.ExecuteReader())
                     {
@@ -121,6 +120,7 @@ namespace IxmeVo
                             string val = r.IsDBNull(1) ? "" : r.GetString(1);
                             if (cle == "Nom") nom = val;
                             if (cle == "Adresse") addr = val;
+                            if (cle == "Contact") tel = val;
                             if (cle == "PiedPage1") p1 = val;
                             if (cle == "PiedPage2") p2 = val;
                         }
@@ -177,7 +177,7 @@ namespace IxmeVo
                             {
                                 // The property names must match the bindings in TicketWindow.xaml;
                                 // TotalStr stays a number so the template applies the N0 format.
-                                list.Add(new { QteStr = r.GetInt32(0), NomArticle = r.GetString(1), TotalStr = r.GetDouble(2) });
+                                list.Add(new { QteStr = r.GetDouble(0), NomArticle = r.GetString(1), TotalStr = r.GetDouble(2) });
                             }
                         }
                     }

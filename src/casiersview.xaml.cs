@@ -192,7 +192,7 @@ namespace IxmeVo
                         { 
                             foreach (var cellule in ligne.Cellules) 
                             { 
-                                if (double.TryParse(cellule.RenduTexte.Replace(".", ","), out double qteRendue)) 
+                                if (double.TryParse(cellule.RenduTexte.Replace(".", ","), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.GetCultureInfo("fr-FR"), out double qteRendue)) 
                                 { 
                                     if (qteRendue > 0) 
                                     { 
@@ -204,17 +204,17 @@ namespace IxmeVo
                                             return; 
                                         } 
 
-                                        // Décrément dans la base client 
+                                        // Décrément dans la base client : le retour solde les dettes les plus anciennes d'abord,
+                                        // une seule fois sur la somme des lignes (cumul par Id)
                                         using (var cmdCli = conn.CreateCommand()) 
                                         { 
                                             cmdCli.Transaction = trans; 
                                             cmdCli.CommandText = @" 
                                                 UPDATE DettesCasiers 
-                                                SET QuantiteDue = CASE 
-                                                    WHEN QuantiteDue >= @qte THEN QuantiteDue - @qte 
-                                                    ELSE 0 
-                                                END
-                                                WHERE TierId = @tId AND CasierId = @cId AND TypeTier = 'Client' AND QuantiteDue > 0;
+                                                SET QuantiteDue = MIN(QuantiteDue, MAX(0, c.Cumul - @qte))
+                                                FROM (SELECT Id, SUM(QuantiteDue) OVER (ORDER BY Id) AS Cumul FROM DettesCasiers
+                                                      WHERE TierId = @tId AND CasierId = @cId AND TypeTier = 'Client' AND QuantiteDue > 0) AS c
+                                                WHERE DettesCasiers.Id = c.Id;
                                             "; 
                                             cmdCli.Parameters.AddWithValue("@qte", qteRendue); 
                                             cmdCli.Parameters.AddWithValue("@tId", ligne.TierId); // On utilise l'entier strict

@@ -63,7 +63,8 @@ namespace IxmeVo.Services
             // 0.88 darkening into the stored value.
             if (double.IsNaN((double)bouton!.GetValue(OpaciteOrigineProperty)))
                 bouton.SetValue(OpaciteOrigineProperty, bouton.Opacity);
-            bouton.Opacity = bouton.Opacity * 0.88;
+            // SetCurrentValue leaves the opacity's source as it was, so style triggers still apply.
+            bouton.SetCurrentValue(UIElement.OpacityProperty, bouton.Opacity * 0.88);
         }
 
 
@@ -74,7 +75,7 @@ namespace IxmeVo.Services
             // NaN means no press was recorded, so a mouse leave or release without a prior press
             // changes nothing.
             if (double.IsNaN(opacite)) return;
-            bouton.Opacity = opacite;
+            bouton.SetCurrentValue(UIElement.OpacityProperty, opacite);
             bouton.ClearValue(OpaciteOrigineProperty);
             if (bouton.RenderTransform is ScaleTransform st && !st.IsFrozen)
                 Animer(st, 1.0, 260, new ElasticEase { Oscillations = 1, Springiness = 6, EasingMode = EasingMode.EaseOut });

@@ -22,6 +22,10 @@ public class QuantitesTests
         ligne.QuantiteTexte = "2,5x";
         Assert.Equal(2.5, ligne.Quantite);
         Assert.Equal(1250, ligne.TotalLigne);
+        // On an en-US machine too the text is read as fr-FR: "1.5" is 1,5 and not 15.
+        CultureInfo.CurrentCulture = CultureInfo.GetCultureInfo("en-US");
+        ligne.QuantiteTexte = "1.5";
+        Assert.Equal(750, ligne.TotalLigne);
     }
 
     [Fact]
@@ -41,6 +45,8 @@ public class QuantitesTests
     public void LigneModificationVenteCountsUnparsableTextAsZero()
     {
         var ligne = new LigneModificationVente { PrixUnitaire = 1500, QuantiteAjustee = "3.5" };
+        Assert.Equal(5250, ligne.NouveauTotalLigne);
+        CultureInfo.CurrentCulture = CultureInfo.GetCultureInfo("en-US");
         Assert.Equal(5250, ligne.NouveauTotalLigne);
         ligne.QuantiteAjustee = "trois";
         Assert.Equal(0, ligne.QuantiteNumerique);

@@ -260,10 +260,12 @@ namespace IxmeVo
                             }
                         }
 
+                        // The remainder follows the new total, less what was already paid, and
+                        // never goes below 0.
                         using (var cmd = conn.CreateCommand())
                         {
                             cmd.Transaction = transaction;
-                            cmd.CommandText = "UPDATE Factures SET Total = @newTotal WHERE Id = @vId";
+                            cmd.CommandText = "UPDATE Factures SET Total = @newTotal, ResteAPayer = MAX(0, @newTotal - MontantVerse) WHERE Id = @vId";
                             cmd.Parameters.AddWithValue("@newTotal", nouveauTotalVente);
                             cmd.Parameters.AddWithValue("@vId", _venteId);
                             cmd.ExecuteNonQuery();

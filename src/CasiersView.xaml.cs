@@ -186,9 +186,7 @@ namespace IxmeVo
                         int operationsEffectuees = 0; 
                         string dateMvt = DateTime.Now.ToString("dd/MM/yyyy HH:mm"); 
 
-                        var listeEnSauvegarde = LignesSaisie.ToList(); 
-
-                        foreach (var ligne in listeEnSauvegarde) 
+                        foreach (var ligne in LignesSaisie.ToList()) 
                         { 
                             foreach (var cellule in ligne.Cellules) 
                             { 

@@ -236,8 +236,7 @@ private void BadgeFormule_MouseLeftButtonUp(object sender, System.Windows.Input.
         }
 
         private void BtnReturn_Click(object sender, RoutedEventArgs e) {
-            MainWindow mw = new MainWindow();
-            mw.Show();
+            new MainWindow().Show();
             this.Close();
         }
 
@@ -245,8 +244,7 @@ private void BadgeFormule_MouseLeftButtonUp(object sender, System.Windows.Input.
             // This module opens as a modal window instead of filling the central area, so the
             // active-page marker does not move.
             if (!ModuleAutorise(true, "Historique des achats")) return;
-            System.Windows.Window win = new HistoriqueAchatsWindow(_dbPath) { Owner = this };
-            win.ShowDialog();
+            new HistoriqueAchatsWindow(_dbPath) { Owner = this }.ShowDialog();
         }
 
         private void BtnNavLicence_Click(object sender, RoutedEventArgs e) => OuvrirAbonnement();

@@ -339,7 +339,7 @@ namespace IxmeVo
             TxtTabVentes.FontWeight = FontWeights.Bold;
 
             TabArchives.BorderThickness = new Thickness(0);
-            TxtTabArchives.Foreground = (System.Windows.Media.Brush)new System.Windows.Media.SolidColorBrush((System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString("#AAAAAA"));
+            TxtTabArchives.Foreground = new System.Windows.Media.SolidColorBrush((System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString("#AAAAAA"));
             TxtTabArchives.FontWeight = FontWeights.Normal;
 
             GridFinances.Visibility = Visibility.Visible;
@@ -351,12 +351,12 @@ namespace IxmeVo
         private void TabArchives_Click(object sender, MouseButtonEventArgs e)
         {
             TabArchives.BorderThickness = new Thickness(0, 0, 0, 2);
-            TabArchives.BorderBrush = (System.Windows.Media.Brush)new System.Windows.Media.SolidColorBrush((System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString("#4DA8DA"));
+            TabArchives.BorderBrush = new System.Windows.Media.SolidColorBrush((System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString("#4DA8DA"));
             TxtTabArchives.Foreground = System.Windows.Media.Brushes.White;
             TxtTabArchives.FontWeight = FontWeights.Bold;
 
             TabVentes.BorderThickness = new Thickness(0);
-            TxtTabVentes.Foreground = (System.Windows.Media.Brush)new System.Windows.Media.SolidColorBrush((System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString("#AAAAAA"));
+            TxtTabVentes.Foreground = new System.Windows.Media.SolidColorBrush((System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString("#AAAAAA"));
             TxtTabVentes.FontWeight = FontWeights.Normal;
 
             GridFinances.Visibility = Visibility.Collapsed;
@@ -400,9 +400,7 @@ namespace IxmeVo
         {
             if (GridArchives.SelectedItem is ClotureModel selected)
             {
-                var detailWin = new ClotureDetailWindow(_dbPath, selected.Id, selected.DateCloture);
-                detailWin.Owner = Window.GetWindow(this);
-                detailWin.ShowDialog();
+                new ClotureDetailWindow(_dbPath, selected.Id, selected.DateCloture) { Owner = Window.GetWindow(this) }.ShowDialog();
             }
         }
 
@@ -444,7 +442,7 @@ namespace IxmeVo
                     {
                         foreach (var item in FinancesList)
                         {
-                            string mode = item.ModePaiement?.ToString() ?? "Espèces (Caisse)";
+                            string mode = item.ModePaiement ?? "Espèces (Caisse)";
                             double v = item.Acompte;
                             if (mode.Contains("Wave") || mode.Contains("Espèces")) v = item.TotalVente;
                             else if (mode.Contains("Crédit")) v = 0;

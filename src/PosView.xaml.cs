@@ -463,7 +463,7 @@ namespace IxmeVo
                                 if (detteId > 0)
                                 {
                                     cmdDette.CommandText = "UPDATE DettesCasiers SET QuantiteDue = QuantiteDue + @qte WHERE Id = @id";
-                                    cmdDette.Parameters.AddWithValue("@id", Convert.ToInt64(detteId));
+                                    cmdDette.Parameters.AddWithValue("@id", detteId);
                                 }
                                 else
                                 {

@@ -356,8 +356,7 @@ namespace IxmeVo
             {
                 // The lists reload after the dialog closes, whatever was done in it, because the
                 // ticket may have changed or gone.
-                EditVenteWindow w = new EditVenteWindow(_dbPath, vente.Id, vente.Reference, vente.ClientNom);
-                w.ShowDialog();
+                new EditVenteWindow(_dbPath, vente.Id, vente.Reference, vente.ClientNom).ShowDialog();
                 LoadHistoriqueVentes();
                 LoadCredits();
                 VenteDetailsList.Clear();
@@ -436,7 +435,7 @@ namespace IxmeVo
                 grid.Children.Add(docViewer);
 
                 // Bouton Imprimer du ticket
-                var BtnImprimerTicket = new Button
+                var btnImprimerTicket = new Button
                 {
                     Content = "🖨️ Lancer l'impression",
                     Height = 45,
@@ -459,9 +458,9 @@ namespace IxmeVo
                 presenterFactory.SetValue(ContentPresenter.VerticalAlignmentProperty, VerticalAlignment.Center);
                 borderFactory.AppendChild(presenterFactory);
                 template.VisualTree = borderFactory;
-                BtnImprimerTicket.Template = template;
+                btnImprimerTicket.Template = template;
 
-                BtnImprimerTicket.Click += (s, ev) =>
+                btnImprimerTicket.Click += (s, ev) =>
                 {
                     PrintDialog printDialog = new PrintDialog();
                     if (printDialog.ShowDialog() == true)
@@ -487,8 +486,8 @@ namespace IxmeVo
                     }
                 };
 
-                Grid.SetRow(BtnImprimerTicket, 1);
-                grid.Children.Add(BtnImprimerTicket);
+                Grid.SetRow(btnImprimerTicket, 1);
+                grid.Children.Add(btnImprimerTicket);
 
                 previewWindow.Content = grid;
                 previewWindow.ShowDialog();

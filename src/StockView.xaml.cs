@@ -174,8 +174,7 @@ namespace IxmeVo
 
         private void BtnAddProduct_Click(object sender, RoutedEventArgs e)
         {
-            var editWindow = new EditProductWindow(_dbPath, null);
-            editWindow.ShowDialog();
+            new EditProductWindow(_dbPath, null).ShowDialog();
             // Reloads whatever the dialog's outcome, because the dialog writes to the database on
             // its own. This also replaces a filtered ItemsSource with the full catalogue
             // collection only if the search box is empty.
@@ -213,8 +212,7 @@ namespace IxmeVo
                         try { produitToEdit.StockAlerte = reader.IsDBNull(8) ? 0 : reader.GetInt32(8); } catch { }
                     }
                 }
-                var editWindow = new EditProductWindow(_dbPath, produitToEdit);
-                editWindow.ShowDialog();
+                new EditProductWindow(_dbPath, produitToEdit).ShowDialog();
                 LoadCatalogue();
             }
         }

@@ -168,7 +168,7 @@ namespace IxmeVo
             LoadHistoriquePaiements();
         }
 
-        // --- USE CASE 2 : HISTORIQUE ET MODIFICATION ---
+        // --- HISTORIQUE ET MODIFICATION ---
         private void LoadHistoriqueVentes()
         {
             // The collection is cleared and refilled in place so that the grid bound to it updates
@@ -746,7 +746,7 @@ namespace IxmeVo
             }
         }
 
-        // --- USE CASE 3 : HISTORIQUE DES PAIEMENTS CLIENTS ---
+        // --- HISTORIQUE DES PAIEMENTS CLIENTS ---
         private void LoadHistoriquePaiements()
         {
             HistoriquePaiementsList.Clear();

@@ -22,8 +22,8 @@ namespace IxmeVo
             _nomDepot = nomDepot;
 
             TxtIdentifiant.Text = IdentifiantAppareil.Obtenir();
-            TxtPrixDepot.Text = "10 000 FCFA / mois";
-            TxtPrixPro.Text = "15 000 FCFA / mois";
+            TxtPrixDepot.Text = LicenceConfig.TarifDepot;
+            TxtPrixPro.Text = LicenceConfig.TarifDepotPro;
 
             AfficherStatut();
 
@@ -81,10 +81,7 @@ namespace IxmeVo
                 case EtatLicence.ConnexionRequise:
                     couleur = "#FF4C4C";
                     TxtStatut.Text = "📶 Connexion internet nécessaire";
-                    // The 7 is a fixed literal inside the interpolation, not read from
-                    // LicenceService, so it must be edited by hand if the offline allowance
-                    // changes.
-                    TxtExpiration.Text = $"Le logiciel n'a pas pu vérifier la licence depuis {7} jours. Connectez l'ordinateur puis cliquez sur « Vérifier maintenant ».";
+                    TxtExpiration.Text = $"Le logiciel n'a pas pu vérifier la licence depuis {LicenceConfig.JoursHorsLigne} jours. Connectez l'ordinateur puis cliquez sur « Vérifier maintenant ».";
                     break;
                 case EtatLicence.HorlogeModifiee:
                     couleur = "#FF4C4C";
@@ -207,7 +204,7 @@ namespace IxmeVo
                 "\nStatut actuel : " + s.Libelle;
             // The whole message is escaped with EscapeDataString so newlines and accents survive
             // inside the query string.
-            OuvrirLien($"https://wa.me/2250100000000?text={Uri.EscapeDataString(msg)}");
+            OuvrirLien($"https://wa.me/{LicenceConfig.WhatsAppSupport}?text={Uri.EscapeDataString(msg)}");
         }
 
         private void BtnPayer_Click(object sender, RoutedEventArgs e)
